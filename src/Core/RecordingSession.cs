@@ -202,7 +202,7 @@ public sealed class RecordingSession
         // are reserved for the WAV spool and, if another format is chosen, for the encoded file
         // too.
         var suffixes = separate ? new[] { OutputSuffix, InputSuffix } : [string.Empty];
-        var intermediates = _options.Format == AudioFormat.Wav
+        var intermediates = _options.Format == AudioFileFormat.Wav
             ? new[] { SpoolExtension }
             : [SpoolExtension, AudioSinks.Extension(_options.Format)];
         var reservation = FileNamer.Reserve(_options.Folder, _options.FallbackFolder,
@@ -394,7 +394,7 @@ public sealed class RecordingSession
 
     private string Encode(SessionTrack track)
     {
-        if (_options.Format == AudioFormat.Wav)
+        if (_options.Format == AudioFileFormat.Wav)
             return track.Path;
         string? target = null;
         try

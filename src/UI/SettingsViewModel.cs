@@ -296,13 +296,13 @@ public sealed class SettingsViewModel : ObservableObject
     #endregion
 
     /// <summary>
-    /// Fills the output list for Loopback and the input list for any other kind, keeping the
+    /// Fills the output list for Output and the input list for any other kind, keeping the
     /// current selection.
     /// </summary>
     public void SetDevices(CaptureKind kind, IReadOnlyList<DeviceInfo> devices)
     {
-        var target = kind == CaptureKind.Loopback ? OutputDevices : InputDevices;
-        string selected = kind == CaptureKind.Loopback ? _outputDevice : _inputDevice;
+        var target = kind == CaptureKind.Output ? OutputDevices : InputDevices;
+        string selected = kind == CaptureKind.Output ? _outputDevice : _inputDevice;
 
         target.Clear();
         // Devices without an id are stored under DefaultDevice, so the empty-string item stands
@@ -317,7 +317,7 @@ public sealed class SettingsViewModel : ObservableObject
         // The field is written directly and then announced, so the combo box selects the saved id
         // again after the list was cleared and refilled. Going through the setter would skip the
         // notification, because the value did not change.
-        if (kind == CaptureKind.Loopback)
+        if (kind == CaptureKind.Output)
         {
             _outputDevice = selected;
             OnPropertyChanged(nameof(OutputDevice));
