@@ -64,7 +64,7 @@ namespace PerfectAudioshots.Feedback
                 : item.Text;
             uint flags = MF_STRING | (item.Enabled ? 0u : MF_GRAYED);
             NativeMethods.AppendMenu(menu, flags, (nuint)item.Id, text);
-            if (item.IsDefault)
+            if (item.Bold)
                 NativeMethods.SetMenuDefaultItem(menu, (uint)item.Id, 0);
         }
     }
