@@ -1,4 +1,5 @@
 using PerfectAudioshots.Infrastructure;
+using PerfectAudioshots.Types;
 
 namespace PerfectAudioshots.Audio;
 
@@ -26,7 +27,8 @@ public sealed class LevelMonitor : IFrameConsumer, IDisposable
         }
         catch (Exception exception)
         {
-            Log.Warn($"Индикатор уровня недоступен ({source.Kind}): {exception.Message}");
+            var title = source.Kind == CaptureKind.Output ? "аудиокарта" : "микрофон";
+            Log.Warn($"Индикатор уровня недоступен ({title}): {exception.Message}");
             return null;
         }
     }
