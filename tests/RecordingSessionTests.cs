@@ -167,7 +167,7 @@ public sealed class RecordingSessionTests : IDisposable
         Assert.True(expected.Zip(samples, (e, a) => Math.Abs(e - a)).Max() < 1e-3f);
     }
 
-    private static (int Channels, float[] Samples) ReadWav(string path)
+    internal static (int Channels, float[] Samples) ReadWav(string path)
     {
         using var reader = new WaveFileReader(path);
         var samples = new float[reader.SampleCount * reader.WaveFormat.Channels];

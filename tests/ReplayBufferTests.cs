@@ -1,4 +1,3 @@
-using NAudio.Wave;
 using PerfectAudioshots.Audio;
 using PerfectAudioshots.Core;
 using PerfectAudioshots.Types;
@@ -51,7 +50,7 @@ public sealed class ReplayBufferTests : IDisposable
         var result = await session.Completion;
 
         float[] expected = [.. last, .. live];
-        var samples = ReadWav(Assert.Single(result.Files));
+        var samples = RecordingSessionTests.ReadWav(Assert.Single(result.Files)).Samples;
         Assert.Equal(expected.Length, samples.Length);
         Assert.True(expected.Zip(samples, (e, a) => Math.Abs(e - a)).Max() < 1e-3f);
     }
@@ -122,16 +121,6 @@ public sealed class ReplayBufferTests : IDisposable
 
         Assert.Equal("Устройство занято.", error.Message);
         Assert.False(buffer.IsEnabled);
-    }
-
-    private static float[] ReadWav(string path)
-    {
-        using var reader = new WaveFileReader(path);
-        var samples = new float[reader.SampleCount * reader.WaveFormat.Channels];
-        var provider = reader.ToSampleProvider();
-        for (var read = 0; read < samples.Length;)
-            read += provider.Read(samples.AsSpan(read));
-        return samples;
     }
 
     /// <summary>A device that cannot start, as CaptureSource reports it.</summary>

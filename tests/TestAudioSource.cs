@@ -4,7 +4,7 @@ using PerfectAudioshots.Types;
 namespace PerfectAudioshots.Tests;
 
 /// <summary>
-/// Test double of a capture device: pushes stereo frames or silence with AudioClock timestamps to its
+/// Test double of a capture device: pushes stereo frames with AudioClock timestamps to its
 /// subscribers under its lock, and runs the attached callback under that lock, as CaptureSource does.
 /// </summary>
 public sealed class TestAudioSource(CaptureKind kind = CaptureKind.Output, string deviceName = "Test device",
@@ -47,13 +47,6 @@ public sealed class TestAudioSource(CaptureKind kind = CaptureKind.Output, strin
         lock (_lock)
             foreach (var consumer in _consumers)
                 consumer.OnFrames(frames, timestamp);
-    }
-
-    public void PushSilence(long frames, long timestamp)
-    {
-        lock (_lock)
-            foreach (var consumer in _consumers)
-                consumer.OnSilence(frames, timestamp);
     }
 
     public void Fail(string message)
