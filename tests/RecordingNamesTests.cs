@@ -42,6 +42,15 @@ public sealed class RecordingNamesTests : IDisposable
         Assert.Equal(["Talk (2)_mic.wav", "Talk (2)_sys.wav", "Talk_mic.wav"], Names());
     }
 
+    [Fact]
+    public void SameTitleLeavesFilesAsTheyAre()
+    {
+        var files = Create("Rec_sys.wav", "Rec_mic.wav");
+
+        Assert.Same(files, RecordingNames.Rename(files, RecordingNames.CommonName(files)));
+        Assert.Equal(["Rec_mic.wav", "Rec_sys.wav"], Names());
+    }
+
     [Theory]
     [InlineData("   ")]
     [InlineData("//")]

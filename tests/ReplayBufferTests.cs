@@ -20,14 +20,15 @@ public sealed class ReplayBufferTests : IDisposable
     {
         var source = new TestAudioSource();
         using var buffer = new ReplayBuffer();
-        await buffer.ConfigureAsync(true, 1, source);
+        await buffer.ConfigureAsync(true, 3, source);
         var (earlier, last, live) = (TestAudioSource.Tone(Second, 0.2f, 0.2f),
-            TestAudioSource.Tone(Second, 0.6f, 0.3f, 1000), TestAudioSource.Tone(Second / 2, 0.4f, 0.4f, 660));
-        var start = AudioClock.Now - 3 * AudioClock.TicksPerSecond;
+            TestAudioSource.Tone(3 * Second, 0.6f, 0.3f, 1000), TestAudioSource.Tone(Second / 2, 0.4f, 0.4f, 660));
+        var start = AudioClock.Now - 5 * AudioClock.TicksPerSecond;
         source.Push(earlier, start);
         source.Push(last, start + AudioClock.TicksPerSecond);
 
-        Assert.Equal(last, buffer.TakePrefix(source, 1)!.Frames);
+        // Four seconds went into a three-second ring: asked for four, it gives back its three.
+        Assert.Equal(last, buffer.TakePrefix(source, 4)!.Frames);
 
         var session = new RecordingSession(new SessionOptions
         {
@@ -38,18 +39,18 @@ public sealed class ReplayBufferTests : IDisposable
             StartAt = AudioClock.Now,
             OutputSource = source,
             Replay = buffer,
-            PrefixSeconds = 1,
+            PrefixSeconds = 2,
             CreateSink = path => new WavSink(path),
             Transcoder = new FileTranscoder(),
         });
         session.Start();
-        var liveAt = start + 2 * AudioClock.TicksPerSecond;
+        var liveAt = start + 4 * AudioClock.TicksPerSecond;
         session.StopAt(liveAt + AudioClock.FromFrames(Second / 2));
         source.Push(live, liveAt);
         await session.StopAsync();
         var result = await session.Completion;
 
-        float[] expected = [.. last, .. live];
+        float[] expected = [.. last[(Second * AudioFormat.Channels)..], .. live];
         var samples = RecordingSessionTests.ReadWav(Assert.Single(result.Files)).Samples;
         Assert.Equal(expected.Length, samples.Length);
         Assert.True(expected.Zip(samples, (e, a) => Math.Abs(e - a)).Max() < 1e-3f);
@@ -94,7 +95,7 @@ public sealed class ReplayBufferTests : IDisposable
     }
 
     [Fact]
-    public async Task RingIsRemadeOnlyWhenLengthOrSourceChanges()
+    public async Task RingIsRemadeWhenLengthOrSourceChangesOrSourceFailed()
     {
         var (first, second) = (new TestAudioSource(), new TestAudioSource());
         using var buffer = new ReplayBuffer();
@@ -106,6 +107,15 @@ public sealed class ReplayBufferTests : IDisposable
 
         await buffer.ConfigureAsync(true, 3, first);
         Assert.Null(buffer.TakePrefix(first, 3));
+        Assert.Equal(1, first.Subscribers);
+
+        // Configured again after its source gave up, the same ring is not kept: a new one subscribes.
+        first.Push(TestAudioSource.Tone(Second, 0.5f, 0.5f), AudioClock.Now);
+        first.Fail("Устройство отключено.");
+        await buffer.ConfigureAsync(true, 3, first);
+        var fresh = TestAudioSource.Tone(Second / 2, 0.4f, 0.4f);
+        first.Push(fresh, AudioClock.Now);
+        Assert.Equal(fresh, buffer.TakePrefix(first, 3)!.Frames);
         Assert.Equal(1, first.Subscribers);
 
         await buffer.ConfigureAsync(true, 3, second);

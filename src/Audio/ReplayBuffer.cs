@@ -81,8 +81,8 @@ public sealed class ReplayBuffer : IDisposable
             }
             lock (_lock)
             {
-                // The ring stays as it is unless its length or its source changes.
-                if (_subscription is not null && ReferenceEquals(_source, source) && _consumer?.Ring.Seconds == seconds)
+                // The ring stays as it is unless its length or its source changes, or its source failed.
+                if (_subscription is not null && !_failed && ReferenceEquals(_source, source) && _consumer?.Ring.Seconds == seconds)
                     return;
             }
             // The new ring subscribes before the old one leaves, so a running device is not

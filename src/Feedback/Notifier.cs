@@ -44,7 +44,7 @@ public sealed class Notifier(Func<FeedbackSettings> feedback)
     public void Saved(RecordingResult result, string title)
     {
         var settings = feedback();
-        if (!settings.Overlay || !settings.SavedNotice)
+        if (!settings.SavedNotice)
             return;
 
         var files = result.Files.Count == 1 ? Path.GetFileName(result.Files[0]) : $"Файлов: {result.Files.Count}";

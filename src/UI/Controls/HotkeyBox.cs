@@ -9,7 +9,7 @@ namespace PerfectAudioshots.UI.Controls;
 /// <summary>
 /// A read-only box that takes a key combination: a click or focus starts editing, the first key
 /// that is not a modifier becomes the binding, Backspace or Delete clears it, Esc or leaving the
-/// box cancels.
+/// box cancels. Plain Tab and Shift+Tab end editing and move on as in any other field.
 /// </summary>
 public sealed class HotkeyBox : TextBox
 {
@@ -72,6 +72,8 @@ public sealed class HotkeyBox : TextBox
 
     protected override void OnPreviewKeyDown(KeyEventArgs e)
     {
+        if (e.Key == Key.Tab && (Keyboard.Modifiers & ~ModifierKeys.Shift) == ModifierKeys.None)
+            FinishEditing();
         if (!IsEditing)
         {
             base.OnPreviewKeyDown(e);
@@ -107,8 +109,8 @@ public sealed class HotkeyBox : TextBox
             Modifiers = (HotkeyModifiers)Keyboard.Modifiers,
         };
         IsEditing = false;
-        HotkeyEntered?.Invoke(this);
         EditingFinished?.Invoke(this);
+        HotkeyEntered?.Invoke(this);
     }
 
     private void StartEditing()
