@@ -57,6 +57,19 @@ public sealed class RecordingSessionTests : IDisposable
     }
 
     [Fact]
+    public void MixerGivesShortOutputAloneBeforeLaterInput()
+    {
+        // 100 output frames queued while the input starts 20 ms (960 frames) later.
+        var mixer = new TwoSourceMixer(1f);
+        var (sys, start, mixed) = (TestAudioSource.Tone(100, 0.4f, 0.2f), AudioClock.Now, new float[4096]);
+        mixer.Push(CaptureKind.Output, sys, start);
+        mixer.Push(CaptureKind.Input, TestAudioSource.Tone(480, 0.2f, 0.2f), start + AudioClock.FromFrames(960));
+
+        Assert.Equal(sys.Length, mixer.Mix(mixed, start, final: false));
+        Assert.Equal(sys, mixed[..sys.Length]);
+    }
+
+    [Fact]
     public async Task BothWithSeparateTracksWritesSysAndMicFiles()
     {
         var (output, input) = (new TestAudioSource(), new TestAudioSource(CaptureKind.Input));

@@ -68,12 +68,12 @@ public sealed class TwoSourceMixer
             if (hasOutput && hasInput)
             {
                 // Positive means input starts later. Input 20 ms behind output gives 960 frames,
-                // over the 480 tolerance, so 960 output frames go out alone first.
+                // over the 480 tolerance, so up to 960 output frames go out alone first.
                 var offset = AudioClock.ToFrames(_input.HeadTimestamp - _output.HeadTimestamp);
                 if (offset >= -ToleranceFrames)
                 {
                     if (offset > ToleranceFrames)
-                        return Alone(_output, 1f, destination, Math.Min(offset, capacity));
+                        return Alone(_output, 1f, destination, Math.Min(Math.Min(offset, _output.Frames), capacity));
                     // Within ±480 frames both are mixed as if aligned, for as many frames as both
                     // hold.
                     return Both(destination, (int)Math.Min(Math.Min(_output.Frames, _input.Frames), capacity));

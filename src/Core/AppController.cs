@@ -592,8 +592,11 @@ public sealed class AppController : IDisposable
         // Either one changes the rendered icon.
         if (message == WmSettingChange || message == WmDisplayChange)
         {
-            _lightTaskbar = TaskbarTheme.IsLight();
-            UpdateTrayIcon(force: false);
+            var light = TaskbarTheme.IsLight();
+            // A theme switch keeps the kind and size, so the icon is then redrawn by force.
+            var themeChanged = light != _lightTaskbar;
+            _lightTaskbar = light;
+            UpdateTrayIcon(force: themeChanged);
         }
     }
 
@@ -609,7 +612,7 @@ public sealed class AppController : IDisposable
 
     /// <summary>
     /// A new handle is rendered only when the icon kind or pixel size changed, or when forced after
-    /// the tray was recreated. Otherwise only the tooltip is refreshed.
+    /// the tray was recreated or the taskbar theme switched. Otherwise only the tooltip is refreshed.
     /// </summary>
     void UpdateTrayIcon(bool force)
     {

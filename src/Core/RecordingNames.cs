@@ -82,6 +82,9 @@ public static class RecordingNames
         {
             // Number 1 is the bare title, so the first numbered name is "Title (2)".
             var candidate = number == 1 ? stem : $"{stem} ({number})";
+            // The recording already holds this numbered name, so its names stay as they are.
+            if (candidate == common)
+                return files;
             var targets = files.Select(file => Target(file, common, candidate)).ToArray();
             // Existing targets are skipped up front. A collision that appears only during the move
             // makes TryMove roll back, and the next number is tried.
