@@ -23,12 +23,6 @@ public sealed class AppController : IDisposable
     const int MenuSettings = 7;
     const int MenuExit = 8;
 
-    const int WmSettingChange = 0x001A;
-    const int WmDisplayChange = 0x007E;
-    const uint MonitorDefaultToPrimary = 1;
-    const int MdtEffectiveDpi = 0;
-    const int SmCxSmIcon = 49;
-
     static readonly TimeSpan _exitTimeout = TimeSpan.FromSeconds(10);
 
     readonly InstanceGuard _guard;
@@ -590,7 +584,7 @@ public sealed class AppController : IDisposable
     {
         // A theme or display change can switch the taskbar between light and dark or change DPI.
         // Either one changes the rendered icon.
-        if (message == WmSettingChange || message == WmDisplayChange)
+        if (message == NativeMethods.WmSettingChange || message == NativeMethods.WmDisplayChange)
         {
             var light = TaskbarTheme.IsLight();
             // A theme switch keeps the kind and size, so the icon is then redrawn by force.
@@ -680,9 +674,9 @@ public sealed class AppController : IDisposable
         // Uses the effective DPI of the primary monitor and falls back to 96 if the call fails. At
         // 144 DPI the small-icon metric is typically 24 px instead of 16.
         var dpi = NativeMethods.GetDpiForMonitor(
-            NativeMethods.MonitorFromPoint(default, MonitorDefaultToPrimary),
-            MdtEffectiveDpi, out var dpiX, out _) == 0 ? (int)dpiX : 96;
-        return NativeMethods.GetSystemMetricsForDpi(SmCxSmIcon, (uint)dpi);
+            NativeMethods.MonitorFromPoint(default, NativeMethods.MonitorDefaultToPrimary),
+            NativeMethods.MdtEffectiveDpi, out var dpiX, out _) == 0 ? dpiX : 96;
+        return NativeMethods.GetSystemMetricsForDpi(NativeMethods.SmCxSmIcon, dpi);
     }
 
     async Task ConfigureReplayAsync()

@@ -6,18 +6,6 @@ namespace PerfectAudioshots.Feedback
 {
     public static class TrayMenu
     {
-        private const int SM_MENUDROPALIGNMENT = 40;
-
-        private const uint TPM_RIGHTBUTTON = 0x0002;
-        private const uint TPM_RIGHTALIGN = 0x0008;
-        private const uint TPM_BOTTOMALIGN = 0x0020;
-        private const uint TPM_NONOTIFY = 0x0080;
-        private const uint TPM_RETURNCMD = 0x0100;
-
-        private const uint MF_STRING = 0x0000;
-        private const uint MF_GRAYED = 0x0001;
-        private const uint MF_SEPARATOR = 0x0800;
-
         public static int Show(nint window, IReadOnlyList<TrayMenuItem> items)
         {
             nint menu = NativeMethods.CreatePopupMenu();
@@ -32,14 +20,15 @@ namespace PerfectAudioshots.Feedback
                 // user clicks elsewhere.
                 NativeMethods.SetForegroundWindow(window);
                 // Honour the user's right-handed menu alignment setting.
-                uint right = NativeMethods.GetSystemMetrics(SM_MENUDROPALIGNMENT) != 0
-                    ? TPM_RIGHTALIGN
+                uint right = NativeMethods.GetSystemMetrics(NativeMethods.SmMenuDropAlignment) != 0
+                    ? NativeMethods.TpmRightAlign
                     : 0;
-                uint flags = TPM_RETURNCMD | TPM_NONOTIFY | TPM_BOTTOMALIGN | TPM_RIGHTBUTTON | right;
+                uint flags = NativeMethods.TpmReturnCmd | NativeMethods.TpmNoNotify | NativeMethods.TpmBottomAlign
+                    | NativeMethods.TpmRightButton | right;
                 int command = NativeMethods.TrackPopupMenuEx(menu, flags, point.X, point.Y, window, nint.Zero);
                 // Posting a message after the menu closes makes the window process input again, so
                 // a later right-click on the tray icon opens the menu on the first click.
-                NativeMethods.PostMessage(window, 0, nint.Zero, nint.Zero);
+                NativeMethods.PostMessage(window, NativeMethods.WmNull, nint.Zero, nint.Zero);
                 return command;
             }
             finally
@@ -50,11 +39,11 @@ namespace PerfectAudioshots.Feedback
 
         private static void Append(nint menu, TrayMenuItem item)
         {
-            // An Id of zero marks a separator; TRY_RETURNCMD also returns zero when nothing is
-            // chosen.
+            // An Id of zero marks a separator; with TpmReturnCmd, TrackPopupMenuEx also returns zero
+            // when nothing is chosen.
             if (item.Id == 0)
             {
-                NativeMethods.AppendMenu(menu, MF_SEPARATOR, nuint.Zero, null);
+                NativeMethods.AppendMenu(menu, NativeMethods.MfSeparator, nuint.Zero, null);
                 return;
             }
 
@@ -62,7 +51,7 @@ namespace PerfectAudioshots.Feedback
             string text = item.Shortcut.Length > 0
                 ? item.Text + "\t" + item.Shortcut
                 : item.Text;
-            uint flags = MF_STRING | (item.Enabled ? 0u : MF_GRAYED);
+            uint flags = NativeMethods.MfString | (item.Enabled ? 0u : NativeMethods.MfGrayed);
             NativeMethods.AppendMenu(menu, flags, (nuint)item.Id, text);
             if (item.Bold)
                 NativeMethods.SetMenuDefaultItem(menu, (uint)item.Id, 0);

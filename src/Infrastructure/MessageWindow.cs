@@ -1,4 +1,5 @@
 using System.Windows.Interop;
+using PerfectAudioshots.Infrastructure.Interop;
 using PerfectAudioshots.Types;
 
 namespace PerfectAudioshots.Infrastructure;
@@ -17,7 +18,7 @@ public sealed class MessageWindow : IDisposable
         var parameters = new HwndSourceParameters("Perfect Audioshots")
         {
             WindowStyle = WsPopup,
-            ExtendedWindowStyle = 0x00000080,
+            ExtendedWindowStyle = NativeMethods.WsExToolWindow,
             Width = 0,
             Height = 0
         };
