@@ -24,13 +24,13 @@ public static class AudioClock
     /// <summary>Длительность кадров в тиках при 48 кГц.</summary>
     public static long FromFrames(long frames)
     {
-        return frames * TicksPerSecond / 48000;
+        return frames * TicksPerSecond / AudioFormat.SampleRate;
     }
 
     /// <summary>Тики в кадры с округлением до ближайшего.</summary>
     public static long ToFrames(long ticks)
     {
-        var scaled = ticks * 48000;
+        var scaled = ticks * AudioFormat.SampleRate;
         var halfStep = TicksPerSecond / 2;
         // Rounds half away from zero on both signs; for example, 104 ticks give 0.4992 of a frame,
         // which rounds to 0.

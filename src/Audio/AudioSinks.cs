@@ -85,7 +85,7 @@ public static class AudioSinks
         {
             // The probe uses 48 kHz stereo 16-bit at 192 kbps as a typical input; a machine that
             // fails this is reported as having no encoder.
-            var input = new WaveFormat(48000, FlacBits, 2);
+            var input = new WaveFormat(AudioFormat.SampleRate, FlacBits, AudioFormat.Channels);
             using var type = SelectMediaType(format, input, 192);
             return type is not null;
         }

@@ -18,6 +18,8 @@ namespace PerfectAudioshots.Audio;
 public sealed class CaptureSource : IAudioSource
 {
     private const int MaxRestartAttempts = 8;
+    /// <summary>Шаг задержки перезапуска, мс.</summary>
+    private const int RestartStepMs = 300;
     private const int BufferMilliseconds = 200;
 
     // AUDCLNT_E_DEVICE_IN_USE, AUDCLNT_E_DEVICE_INVALIDATED, AUDCLNT_E_SERVICE_NOT_RUNNING и E_ACCESSDENIED.
@@ -315,12 +317,12 @@ public sealed class CaptureSource : IAudioSource
         // and the silence is capped at that elapsed time.
         var elapsed = arrival - _lastArrival + ArrivalSlackTicks;
         // Silence is counted at 48 kHz and capped at 300 s, which is 14,400,000 frames.
-        var missing = Math.Min(AudioClock.ToFrames(Math.Min(gap, elapsed)), MaxGapSeconds * 48000L);
+        var missing = Math.Min(AudioClock.ToFrames(Math.Min(gap, elapsed)), MaxGapSeconds * AudioFormat.SampleRate);
         if (missing <= 0) return;
         FilledGapFrames += missing;
         // Only gaps of one second or more are logged, which avoids a log line on every short
         // dropout.
-        if (missing >= 48000) Log.Info($"Провал захвата {missing * 1000 / 48000} мс заполнен тишиной ({KindTitle}).");
+        if (missing >= AudioFormat.SampleRate) Log.Info($"Провал захвата {missing * 1000 / AudioFormat.SampleRate} мс заполнен тишиной ({KindTitle}).");
         EmitSilence(missing, _nextQpc);
     }
 
@@ -369,7 +371,7 @@ public sealed class CaptureSource : IAudioSource
         _restartAttempt++;
         _restartPending = true;
         // Возрастающая задержка с потолком в три секунды.
-        _ = Task.Delay(Math.Min(3000, MaxGapSeconds * _restartAttempt)).ContinueWith(_ => Restart());
+        _ = Task.Delay(Math.Min(3000, RestartStepMs * _restartAttempt)).ContinueWith(_ => Restart());
     }
 
     private void Restart()

@@ -166,9 +166,9 @@ public sealed class SoundCues : ICuePlayer
                 + 0.2 * Math.Sin(4 * Math.PI * frequency * time);
             // The ramp is 0 at both ends and reaches 1 after 240 frames. A tone of 480 frames or
             // fewer never reaches full level.
-            var amplitude = Math.Min(1, Math.Min(i, length - 1 - i) / (double)ramp);
-            // Harmonic weights 0.8 and 0.2 keep the tone within ±1, and 0.5 halves that.
-            var sample = (float)(tone * amplitude * 0.5);
+            var envelope = Math.Min(1, Math.Min(i, length - 1 - i) / (double)ramp);
+            // Harmonic weights 0.8 and 0.2 keep the tone within ±1, and Amplitude halves that.
+            var sample = (float)(tone * envelope * Amplitude);
             samples[(start + i) * 2] = sample;
             samples[(start + i) * 2 + 1] = sample;
         }

@@ -12,7 +12,7 @@ public sealed class TwoSourceMixer
     /// без сдвига.</summary>
     public const int ToleranceFrames = 480; // 10 мс
     /// <summary>Сколько максимум ждать опоздавший источник.</summary>
-    public const long MaxWaitTicks = 10_000_000; // 1 секунда
+    public const long MaxWaitTicks = AudioClock.TicksPerSecond;
 
     /// <summary>
     /// Output is the time reference. Input is trimmed or waited for to line up with it.

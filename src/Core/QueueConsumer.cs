@@ -111,7 +111,7 @@ internal sealed class QueueConsumer : IFrameConsumer
     /// <summary>
     /// Assumes 48 kHz: 4800 frames give 100 ms.
     /// </summary>
-    private static long Ms(long frames) => frames * 1000 / 48_000;
+    private static long Ms(long frames) => frames * 1000 / AudioFormat.SampleRate;
 
     /// <summary>Какую часть кадров взять: срезает начало до старта и хвост после остановки.</summary>
     private FrameSpan? Accept(long count, long timestamp)

@@ -277,7 +277,7 @@ public sealed class RecordingSession
         Volatile.Write(ref _origin, prefix.End - AudioClock.FromFrames(prefix.Frames.Length / 2));
         // The prefix already covers the time before the start, so output frames are accepted
         // without trimming at the front.
-        consumer.StartAt(long.MinValue);
+        consumer.StartAt(QueueConsumer.FromFirstFrame);
     }
 
     private void CreateTracks(bool separate, IReadOnlyList<string> paths)
@@ -385,7 +385,7 @@ public sealed class RecordingSession
                 files.Add(Encode(track));
         }
         // Duration comes from the longest track at 48 kHz; for example, 144000 frames give 3 s.
-        var duraiton = TimeSpan.FromSeconds(_tracks.Max(track => track.Provider.FramesRead) / 48000d);
+        var duraiton = TimeSpan.FromSeconds(_tracks.Max(track => track.Provider.FramesRead) / (double)AudioFormat.SampleRate);
         ReportOverflow();
         var result = new RecordingResult(files, duraiton, Warning()) { LimitMinutes = _options.LimitMinutes };
         Log.Info($"Запись завершена: {duraiton}, файлов: {files.Count}.");
@@ -431,7 +431,7 @@ public sealed class RecordingSession
         var worst = _queues.Select(queue => Math.Max(queue.Dropped(CaptureKind.Output), queue.Dropped(CaptureKind.Input)))
             .DefaultIfEmpty().Max();
         if (worst > 0)
-            AddWarning($"Диск не успевал за записью, {Math.Ceiling(worst / 48000d)} с звука заменено тишиной.");
+            AddWarning($"Диск не успевал за записью, {Math.Ceiling(worst / (double)AudioFormat.SampleRate)} с звука заменено тишиной.");
     }
 
     private string? Warning()

@@ -264,9 +264,10 @@ public sealed class SettingsViewModel : ObservableObject
             // The buffer length is clamped to 5–300 seconds and bad input counts as 5, so the
             // estimate stays in range while typing. For example, 60 s × 48000 × 2 channels × 4
             // bytes is about 22 MB.
-            int seconds = Math.Clamp(ParseInt(_bufferSeconds, 5), 5, 300);
+            int seconds = Math.Clamp(ParseInt(_bufferSeconds, SettingsNormalizer.MinBufferSeconds),
+                SettingsNormalizer.MinBufferSeconds, SettingsNormalizer.MaxBufferSeconds);
             // Оценка для 48 кГц, стерео, 32-битный float.
-            double megabytes = seconds * 48000d * 2 * 4 / 1024 / 1024;
+            double megabytes = seconds * (double)AudioFormat.SampleRate * AudioFormat.Channels * sizeof(float) / 1024 / 1024;
             return $"Займёт около {megabytes:0} МБ памяти.";
         }
     }

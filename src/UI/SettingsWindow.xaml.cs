@@ -374,7 +374,7 @@ public partial class SettingsWindow : Window
     /// <summary>
     /// An empty selection is passed on as a null device id.
     /// </summary>
-    private static string? DeviceId(string value) => value == string.Empty ? null : value;
+    private static string? DeviceId(string value) => value == SettingsViewModel.DefaultDevice ? null : value;
 
     /// <summary>Maps a peak amplitude to 0..1 using a -60 dB floor.</summary>
     /// <param name="peak">A peak in the 0..1 range; 0 means silence.</param>
