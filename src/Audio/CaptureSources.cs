@@ -421,18 +421,17 @@ public sealed class CaptureSource : IAudioSource
     /// </summary>
     private static WasapiPlayer? StartKeeper(MMDevice device, WaveFormat format)
     {
-        WasapiPlayer? owner = null;
+        WasapiPlayer? keeper = null;
         try
         {
-            var keeper = new WasapiPlayerBuilder().WithDevice(device).WithSharedMode().WithLatency(BufferMilliseconds).Build();
-            owner = keeper;
+            keeper = new WasapiPlayerBuilder().WithDevice(device).WithSharedMode().WithLatency(BufferMilliseconds).Build();
             keeper.Init(new SilenceProvider(format));
             keeper.Play();
             return keeper;
         }
         catch (Exception error)
         {
-            owner?.Dispose();
+            keeper?.Dispose();
             Log.Warn($"Поток тишины не запущен, паузы будут восстановлены по времени пакетов: {error.Message}");
             return null;
         }

@@ -58,10 +58,10 @@ public sealed class PcmProvider : IWaveProvider
         var peak = 0f;
         for (var s = 0; s < read; s++)
         {
-            var channel = _samples[s];
-            peak = Math.Max(peak, Math.Abs(channel));
+            var sample = _samples[s];
+            peak = Math.Max(peak, Math.Abs(sample));
             // Округление к ближайшему, а не отбрасывание дробной части.
-            output[s] = (short)Math.Clamp(MathF.Round(channel * short.MaxValue), short.MinValue, short.MaxValue);
+            output[s] = (short)Math.Clamp(MathF.Round(sample * short.MaxValue), short.MinValue, short.MaxValue);
         }
 
         // Capped at 1, matching the clamp that clips samples beyond full scale.

@@ -74,7 +74,7 @@ public sealed class QueueFrameSource : IFrameSource
 
         // Stereo with 3,000 frames owed and a 4,096-sample buffer: 4,096 zeros go out and 952
         // frames stay owed.
-        var emit = (int)Math.Min((long)_silence * Channels, capacity);
+        var emit = (int)Math.Min(_silence * Channels, capacity);
         buffer[..emit].Clear();
         _silence -= emit / Channels;
         return emit;
@@ -92,9 +92,9 @@ public sealed class QueueFrameSource : IFrameSource
     {
         // Mono with a 1,000-sample buffer takes 1,000 frames, which is 2,000 prefix samples.
         var frames = Math.Min(buffer.Length / Channels, (_prefix.Length - _prefixOffset) / 2);
-        var destination = _prefix.AsSpan(_prefixOffset, frames * 2);
+        var samples = _prefix.AsSpan(_prefixOffset, frames * 2);
         _prefixOffset += frames * 2;
-        return Convert(destination, buffer);
+        return Convert(samples, buffer);
     }
 
     private void Append(ReadOnlySpan<float> stereo)

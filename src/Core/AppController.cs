@@ -654,8 +654,7 @@ public sealed class AppController : IDisposable
         if (_recorder.State == RecorderState.Starting)
             return $"Perfect Audioshots{Environment.NewLine}Запись начинается…";
 
-        var hint = StartupHint();
-        var tip = $"Perfect Audioshots{Environment.NewLine}{hint}";
+        var tip = $"Perfect Audioshots{Environment.NewLine}{StartupHint()}";
         if (_replay.IsActive)
             tip += $"{Environment.NewLine}Буфер: последние {_settings.Buffer.Seconds} с";
         return tip;

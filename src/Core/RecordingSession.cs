@@ -293,10 +293,9 @@ public sealed class RecordingSession
         {
             if (_inputQueue is not null)
             {
-                // Despite the name, this holds a channel count: 1 for a mono microphone, otherwise
-                // 2.
-                var isMono = _options.InputSource?.DeviceChannels == 1 ? 1 : 2;
-                AddTrack(paths[0], new QueueFrameSource(_inputQueue, isMono, inputGain));
+                // 1 for a mono microphone, otherwise 2.
+                var channels = _options.InputSource?.DeviceChannels == 1 ? 1 : 2;
+                AddTrack(paths[0], new QueueFrameSource(_inputQueue, channels, inputGain));
             }
             return;
         }
@@ -385,10 +384,10 @@ public sealed class RecordingSession
                 files.Add(Encode(track));
         }
         // Duration comes from the longest track at 48 kHz; for example, 144000 frames give 3 s.
-        var duraiton = TimeSpan.FromSeconds(_tracks.Max(track => track.Provider.FramesRead) / (double)AudioFormat.SampleRate);
+        var duration = TimeSpan.FromSeconds(_tracks.Max(track => track.Provider.FramesRead) / (double)AudioFormat.SampleRate);
         ReportOverflow();
-        var result = new RecordingResult(files, duraiton, Warning()) { LimitMinutes = _options.LimitMinutes };
-        Log.Info($"Запись завершена: {duraiton}, файлов: {files.Count}.");
+        var result = new RecordingResult(files, duration, Warning()) { LimitMinutes = _options.LimitMinutes };
+        Log.Info($"Запись завершена: {duration}, файлов: {files.Count}.");
         _completion.TrySetResult(result);
     }
 

@@ -31,10 +31,10 @@ public static class AppPaths
         {
             // On systems without a Music folder the path is empty, so the user profile is used
             // instead.
-            var documents = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
-            if (documents.Length == 0)
-                documents = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            return Path.Combine(documents, "Audioshots");
+            var music = Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
+            if (music.Length == 0)
+                music = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            return Path.Combine(music, "Audioshots");
         }
     }
 }

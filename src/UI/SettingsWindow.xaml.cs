@@ -17,9 +17,6 @@ using PerfectAudioshots.Settings;
 using PerfectAudioshots.Types;
 using PerfectAudioshots.UI.Controls;
 
-using WpfApplication = System.Windows.Application;
-using WpfColor = System.Windows.Media.Color;
-
 namespace PerfectAudioshots.UI;
 
 /// <summary>Native settings window with local navigation.</summary>
