@@ -37,12 +37,12 @@ public interface IFrameConsumer
 public interface IFrameSource
 {
     /// <summary>
-    /// 1 or 2 in the shown sources. PcmProvider builds its WAV format from it.
+    /// 1 or 2 in this program's sources. PcmProvider builds its WAV format from it.
     /// </summary>
     int Channels { get; }
     /// <summary>
     /// Fills buffer with interleaved samples and returns how many. 0 means the stream has ended.
-    /// The shown sources throw when the buffer is shorter than one frame.
+    /// This program's sources throw when the buffer is shorter than one frame.
     /// </summary>
     int Read(Span<float> buffer);
 }

@@ -8,11 +8,11 @@ using PerfectAudioshots.Types;
 namespace PerfectAudioshots.UI;
 
 /// <summary>
-/// Настройки, собранные в одном окне (обещание пункта 2.4 ТЗ): горячие клавиши с режимом,
+/// Настройки, собранные в одном окне: горячие клавиши с режимом,
 /// источники и громкость входа, папка и имя файла, формат и качество, действие после записи,
 /// звуковой и экранный отклик, автозапуск и версия.
 ///
-/// Бинды полей намеренно инвариантны, как у <see cref="MainViewModel"/>: в ru-RU ввод "600"
+/// Бинды полей намеренно инвариантны: в ru-RU ввод "600"
 /// иначе превращается во фразу о тысячах, а "20.5" не даёт перехода на следующее поле. Формат
 /// с группировкой и двумя знаками получают показ тех же цифр.
 /// </summary>
@@ -185,7 +185,7 @@ public sealed class SettingsViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Пример имени, собранного по тем же правилам, что и у готового файла (пункт 3.4 ТЗ).
+    /// Пример имени, собранного по тем же правилам, что и у готового файла.
     /// </summary>
     public string FileNamePreview =>
         FileNamer.Name(FileNamer.SanitizePrefix(_prefix), DateTime.Now, "", AudioSinks.Extension(_format));
@@ -330,7 +330,7 @@ public sealed class SettingsViewModel : ObservableObject
         }
     }
 
-    /// <summary>Исходные параметры, в которых поля настроек переразложены обратно (пункт 2.4 ТЗ).</summary>
+    /// <summary>Исходные параметры, в которых поля настроек переразложены обратно.</summary>
     public AppSettings ToSettings()
     {
         // The result starts as a copy of the source settings, so fields this screen does not edit
