@@ -6,8 +6,8 @@ namespace PerfectAudioshots;
 
 public partial class App : Application
 {
-    private AppController _controller;
-    private InstanceGuard _guard;
+    private AppController? _controller;
+    private InstanceGuard? _guard;
 
     /// <summary>
     /// async void: a failure inside StartAsync is caught below, and the process then exits with
@@ -85,7 +85,7 @@ public partial class App : Application
         Log.Error("Необработанная ошибка, программа будет закрыта.", e.ExceptionObject as Exception);
     }
 
-    private static void OnTaskException(object sender, UnobservedTaskExceptionEventArgs e)
+    private static void OnTaskException(object? sender, UnobservedTaskExceptionEventArgs e)
     {
         Log.Error("Необработанная ошибка фоновой задачи.", e.Exception);
         e.SetObserved();

@@ -32,7 +32,7 @@ public sealed class CueCanceller(CueRegistry registry)
     public bool HoldSilence(string? deviceId, long frames, long timestamp)
     {
         if (!ShouldHold(deviceId, frames, timestamp)) return false;
-        Add(new SampleChunk(CaptureKind.Output, null!, (int)(frames * 2), timestamp));
+        Add(new SampleChunk(CaptureKind.Output, null, (int)(frames * 2), timestamp));
         return true;
     }
 

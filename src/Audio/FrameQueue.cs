@@ -41,7 +41,7 @@ public sealed class FrameQueue
             if (_held + frames.Length > _capacity)
             {
                 _dropped[(int)kind] += frames.Length / 2;
-                Enqueue(new SampleChunk(kind, null!, frames.Length, timestamp));
+                Enqueue(new SampleChunk(kind, null, frames.Length, timestamp));
                 return;
             }
             var data = ArrayPool<float>.Shared.Rent(frames.Length);
@@ -57,7 +57,7 @@ public sealed class FrameQueue
         lock (_lock)
         {
             if (!_completed && frames > 0)
-                Enqueue(new SampleChunk(kind, null!, (int)(frames * 2), timestamp));
+                Enqueue(new SampleChunk(kind, null, (int)(frames * 2), timestamp));
         }
     }
 

@@ -283,7 +283,7 @@ public sealed class Recorder
         Log.Info($"Последние секунды сохранены: {file}.");
         var duration = TimeSpan.FromSeconds(frames.Length / AudioFormat.Channels / (double)AudioFormat.SampleRate);
         string[] warnings = [.. new[] { reservation.Warning, warning }.OfType<string>()];
-        return new RecordingResult([file], duration, warnings.Length == 0 ? null! : string.Join(" ", warnings));
+        return new RecordingResult([file], duration, warnings.Length == 0 ? null : string.Join(" ", warnings));
     }
 
     private void CheckHoldKey()

@@ -5,13 +5,13 @@ namespace PerfectAudioshots.UI;
 
 public abstract class ObservableObject : INotifyPropertyChanged
 {
-    public event PropertyChangedEventHandler PropertyChanged;
+    public event PropertyChangedEventHandler? PropertyChanged;
 
     /// <summary>
     /// Equal values leave the field unchanged and raise no event. The name defaults to the calling
     /// property.
     /// </summary>
-    protected bool SetField<T>(ref T field, T value, [CallerMemberName] string name = null)
+    protected bool SetField<T>(ref T field, T value, [CallerMemberName] string? name = null)
     {
         if (EqualityComparer<T>.Default.Equals(field, value)) return false;
         field = value;
@@ -19,6 +19,6 @@ public abstract class ObservableObject : INotifyPropertyChanged
         return true;
     }
 
-    protected void OnPropertyChanged(string name)
+    protected void OnPropertyChanged(string? name)
         => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }
