@@ -176,7 +176,7 @@ public sealed class AppController : IDisposable
                 break;
 
             case AppCommandKind.SaveBuffer:
-                _recorder.SaveBufferAsync();
+                _ = _recorder.SaveBufferAsync();
                 break;
 
             case AppCommandKind.Exit:
@@ -368,7 +368,7 @@ public sealed class AppController : IDisposable
     {
         if (action == HotkeyAction.SaveBuffer)
         {
-            _recorder.SaveBufferAsync();
+            _ = _recorder.SaveBufferAsync();
             return;
         }
 
@@ -573,7 +573,7 @@ public sealed class AppController : IDisposable
             case MenuRecordInput: _recorder.Toggle(RecordingMode.Input); break;
             case MenuRecordBoth: _recorder.Toggle(RecordingMode.Both); break;
             case MenuStop: _recorder.Stop(StopReason.User); break;
-            case MenuSaveBuffer: _recorder.SaveBufferAsync(); break;
+            case MenuSaveBuffer: _ = _recorder.SaveBufferAsync(); break;
             case MenuOpenFolder: ShellActions.OpenFolder(RecordsFolder()); break;
             case MenuSettings: ShowSettings(); break;
             case MenuExit: _ = ExitAsync(); break;
